@@ -134,7 +134,7 @@ namespace LaunchingService.Tests
             Assert.False(Directory.Exists(update + "iQuoteLiveUpdate"));
         }
 
-        // The state and recycles of each pool: iQuote, iQuoteBackoffice, Shop
+        // iQuote's state, iQuoteBackoffice's recycles, then iQuote's recycles and Shop's state and recycles
         private string[] Pools()
         {
             var pools = XDocument.Load(service.HostConfig).Descendants("add").ToList();
