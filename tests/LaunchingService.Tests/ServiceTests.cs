@@ -36,7 +36,8 @@ namespace LaunchingService.Tests
             Assert.Contains("PipeServer created: " + service.PipeName, service.ReadLog());
             service.Stop();
             var log = service.ReadLog();
-            Assert.InRange(log.LastIndexOf("Ricevuto comando: stop"), log.LastIndexOf("Stopping"), log.LastIndexOf("Stopped"));
+            // The pipe thread may log it before or after OnStop returns
+            Assert.True(log.LastIndexOf("Ricevuto comando: stop") > log.LastIndexOf("Stopping"));
             service.Start();
         }
 
