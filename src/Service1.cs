@@ -165,6 +165,7 @@ namespace LaunchingService
                                             ClearOldVersionFolder(installationPath, directory);
                                             foreach (var file in allfiles)
                                             {
+                                                Directory.CreateDirectory(Path.GetDirectoryName(file.Replace(directory, installationPath)));
                                                 File.Copy(file, file.Replace(directory, installationPath), true);
                                             }
                                         }
@@ -231,6 +232,7 @@ namespace LaunchingService
                                         {
                                             foreach (var file in allfiles)
                                             {
+                                                Directory.CreateDirectory(Path.GetDirectoryName(file.Replace(directory, installationPath)));
                                                 File.Copy(file, file.Replace(directory, installationPath), true);
                                             }
                                         }

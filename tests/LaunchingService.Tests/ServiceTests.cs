@@ -104,15 +104,17 @@ namespace LaunchingService.Tests
             return Directory.Exists(service.EventLogFolder) ? Directory.GetFiles(service.EventLogFolder, "*", SearchOption.AllDirectories) : new string[0];
         }
 
-        // An update folder with a file in a subfolder and a DevExpress assembly of another file version,
+        // An update folder with a file, a file in a subfolder that the installation lacks and a DevExpress assembly of another file version,
         // and IIS with a stopped and a running iQuote pool and a pool of another application
         private string WriteUpdate()
         {
             var folder = Path.Combine(service.Folder, "update") + "/";
             var directory = Path.Combine(folder, "iQuoteLiveUpdate");
             Directory.CreateDirectory(Path.Combine(directory, "bin"));
-            Directory.CreateDirectory(Path.Combine(service.Installation, "bin"));
-            File.WriteAllText(Path.Combine(service.Installation, "bin", "app.txt"), "old");
+            if (Directory.Exists(Path.Combine(service.Installation, "bin")))
+                Directory.Delete(Path.Combine(service.Installation, "bin"), true);
+            File.WriteAllText(Path.Combine(service.Installation, "app.txt"), "old");
+            File.WriteAllText(Path.Combine(directory, "app.txt"), "new");
             File.WriteAllText(Path.Combine(directory, "bin", "app.txt"), "new");
             File.Copy(typeof(Microsoft.Web.Administration.ServerManager).Assembly.Location, Path.Combine(directory, "DevExpress.New.dll"));
             new XElement("configuration", new XElement("system.applicationHost",
@@ -130,6 +132,7 @@ namespace LaunchingService.Tests
 
         private void AssertCopied(string update)
         {
+            Assert.Equal("new", File.ReadAllText(Path.Combine(service.Installation, "app.txt")));
             Assert.Equal("new", File.ReadAllText(Path.Combine(service.Installation, "bin", "app.txt")));
             Assert.True(File.Exists(Path.Combine(service.Installation, "DevExpress.New.dll")));
             Assert.False(Directory.Exists(update + "iQuoteLiveUpdate"));
