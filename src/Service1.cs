@@ -309,6 +309,8 @@ namespace LaunchingService
                                     _logger.Debug(ex.Message);
                                 }
                             }
+                            else if (command.Equals("stop", StringComparison.OrdinalIgnoreCase))
+                                done = true;
                             else _logger.Debug("Comando non riconosciuto");
                         }
                         
