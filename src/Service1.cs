@@ -122,9 +122,11 @@ namespace LaunchingService
                                         Verb = "runas",
                                         UseShellExecute = false
                                     };
-                                    var convertProccess = new Process { StartInfo = proc };
-                                    convertProccess.Start();
-                                    convertProccess.WaitForExit();
+                                    using (var convertProccess = new Process { StartInfo = proc })
+                                    {
+                                        convertProccess.Start();
+                                        convertProccess.WaitForExit();
+                                    }
                                     
                                     if (!EventLog.SourceExists("iQuoteService"))
                                     {
@@ -294,9 +296,11 @@ namespace LaunchingService
                                         Verb = "runas",
                                         UseShellExecute = false
                                     };
-                                    var convertProccess = new Process { StartInfo = proc };
-                                    convertProccess.Start();
-                                    convertProccess.WaitForExit();
+                                    using (var convertProccess = new Process { StartInfo = proc })
+                                    {
+                                        convertProccess.Start();
+                                        convertProccess.WaitForExit();
+                                    }
 
                                     if (!EventLog.SourceExists("iQuoteService"))
                                     {
